@@ -15,4 +15,12 @@ namespace CymeTor.Protocol.CallerCallSdk
         public string sub_msg { get; set; }
 
     }
+
+    /// <summary>
+    /// 服务端调用成功时的返回，data为服务端返回的数据
+    /// </summary>
+    public class DataResProtocol : BaseResProtocol
+    {
+        public object data { get; set; }
+    }
 }
