@@ -171,8 +171,8 @@ namespace CymeTor
                     {
                         ExtendParam extendParam = JsonConvert.DeserializeObject<ExtendParam>(extend);
                         uidForInvokeInner = extendParam.Uid;
-                        timeoutForInvokeInner = extendParam.Timeout;
-                        extendParsed = true;
+                        timeoutForInvokeInner = extendParam.Timeout == 0 ? _timeout : extendParam.Timeout;
+                        extendParsed = !string.IsNullOrEmpty(uidForInvokeInner);
                     }
                     catch (Exception)
                     {
@@ -197,7 +197,7 @@ namespace CymeTor
                     }
 
                     uidForInvokeInner = _uid;
-                    timeoutForInvokeInner = _timeout;
+                    timeoutForInvokeInner = timeoutForInvokeInner == 0 ? _timeout : timeoutForInvokeInner;
                 }
                 switch (method)
                 {

@@ -11,12 +11,12 @@ namespace CymeTor.Func
     public class HelpEncrypt
     {
         /// <summary>
-        /// 获取默认的密钥
+        /// 获取默认的密钥，取自环境变量SDK_DES_KEY，未设置时加解密返回null
         /// </summary>
         /// <returns>默认密钥</returns>
         private static string GetDefaultKeyAndIv()
         {
-            return "CHANGEME";
+            return Environment.GetEnvironmentVariable("SDK_DES_KEY");
         }
 
         /// <summary>

@@ -188,16 +188,20 @@ namespace CymeTor.Tests
             var result = Call("trade.create", $"out_trade_no={outTradeNo}&total_amount=1.00", "{\"Uid\":\"T002\",\"Timeout\":5000}");
             Assert.Equal(200, (int)result["code"]);
             Assert.Equal(outTradeNo, (string)result["data"]["out_trade_no"]);
+
+            //只指定其一时，另一个取Init的配置
+            Assert.Equal(200, (int)Call("trade.query", $"out_trade_no={outTradeNo}", "{\"Uid\":\"T002\"}")["code"]);
+            Init();
+            Assert.Equal(200, (int)Call("trade.query", $"out_trade_no={outTradeNo}", "{\"Timeout\":5000}")["code"]);
         }
 
-        [Theory]
-        [InlineData("A1", null)]
-        [InlineData("收银机", "KEY12345")]
-        public void HelpEncrypt_DecodeReturnsTheEncodedText(string text, string key)
+        [Fact]
+        public void HelpEncrypt_DecodeReturnsTheEncodedTextAndHasNoBuiltInKey()
         {
-            string encoded = HelpEncrypt.Encode(text, key);
-            Assert.NotEqual(text, encoded);
-            Assert.Equal(text, HelpEncrypt.Decode(encoded, key));
+            string encoded = HelpEncrypt.Encode("收银机", "KEY12345");
+            Assert.NotEqual("收银机", encoded);
+            Assert.Equal("收银机", HelpEncrypt.Decode(encoded, "KEY12345"));
+            Assert.Null(HelpEncrypt.Encode("A1"));
         }
 
         [Theory]
@@ -238,7 +242,7 @@ namespace CymeTor.Tests
         [Fact]
         public void Invoke_WithAUidRefusedAKeyIsUidCrtError()
         {
-            var result = Call("trade.query", "out_trade_no=A1", "{\"Uid\":\"\",\"Timeout\":5000}");
+            var result = Call("trade.query", "out_trade_no=A1", "{\"Uid\":\"<reqtime>\",\"Timeout\":5000}");
             Assert.Equal("UidCrtError", (string)result["sub_code"]);
         }
     }
