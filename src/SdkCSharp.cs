@@ -216,7 +216,7 @@ namespace CymeTor
                     case StringDefs.MethodMemberQuery:
                         return Invoke_member_query(nvc, uidForInvokeInner, timeoutForInvokeInner);
                     case StringDefs.MethodMemberModify:
-                        return Invoke_member_modifiy(nvc, uidForInvokeInner, timeoutForInvokeInner);
+                        return Invoke_member_modify(nvc, uidForInvokeInner, timeoutForInvokeInner);
                     case StringDefs.MethodMemberAdd:
                         return Invoke_member_add(nvc, uidForInvokeInner, timeoutForInvokeInner);
                     case "member.getVipByPayCode":
@@ -465,7 +465,7 @@ namespace CymeTor
             return JsonConvert.SerializeObject(postRet);
         }
 
-        private static string Invoke_member_modifiy(NameValueCollection nvc, string uidForInvokeInner, int timeoutForInvokeInner)
+        private static string Invoke_member_modify(NameValueCollection nvc, string uidForInvokeInner, int timeoutForInvokeInner)
         {
             //检查必填参数
             if (string.IsNullOrEmpty(nvc["vip_card_no"]))
