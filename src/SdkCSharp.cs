@@ -31,14 +31,13 @@ namespace CymeTor
             {
                 if (!string.IsNullOrEmpty(_uid))
                 {
-                    var notReInitResult = JsonConvert.SerializeObject(new BaseResProtocol()
+                    return JsonConvert.SerializeObject(new BaseResProtocol()
                     {
                         code = StatusCode.SdkErrorCode,
                         msg = StatusCode.SdkErrorMsg,
                         sub_code = "SdkInitNotrepeatinit",
                         sub_msg = StatusCode.SdkInitNotrepeatinit
                     });
-                    return notReInitResult;
                 }
 
 
@@ -54,15 +53,13 @@ namespace CymeTor
                     _uid = null;
                     _timeout = 20000;//重置为默认的配置
 
-                    var networkTimeoutError = JsonConvert.SerializeObject(new BaseResProtocol()
+                    return JsonConvert.SerializeObject(new BaseResProtocol()
                     {
                         code = StatusCode.SdkErrorCode,
                         msg = StatusCode.SdkErrorMsg,
                         sub_code = "SdkInitNetworkTimeoutError",
                         sub_msg = StatusCode.SdkInitNetworkTimeoutError
                     });
-
-                    return networkTimeoutError;
                 }
 
 
@@ -71,12 +68,11 @@ namespace CymeTor
                 _timeout = newTimeout;
 
 
-                string initSuccess = JsonConvert.SerializeObject(new BaseResProtocol()
+                return JsonConvert.SerializeObject(new BaseResProtocol()
                 {
                     code = StatusCode.SuccessCode,
                     msg = StatusCode.SdkInitSuccess
                 });
-                return initSuccess;
             }
 
             catch (System.Net.WebException)
@@ -84,14 +80,13 @@ namespace CymeTor
                 _uid = null;
                 _timeout = 20000;//重置为默认的配置
 
-                var serverInternalEx = JsonConvert.SerializeObject(new BaseResProtocol()
+                return JsonConvert.SerializeObject(new BaseResProtocol()
                 {
                     code = StatusCode.SdkErrorCode,
                     msg = StatusCode.SdkErrorMsg,
                     sub_code = "SdkWebexception",
                     sub_msg = StatusCode.SdkWebexception
                 });
-                return serverInternalEx;
             }
             catch (Exception ex)
             {
@@ -99,14 +94,13 @@ namespace CymeTor
                 _timeout = 20000;//重置为默认的配置
 
 
-                var serverInternalEx = JsonConvert.SerializeObject(new BaseResProtocol()
+                return JsonConvert.SerializeObject(new BaseResProtocol()
                 {
                     code = StatusCode.SdkErrorCode,
                     msg = StatusCode.SdkErrorMsg,
                     sub_code = "SdkException",
                     sub_msg = ex.Message
                 });
-                return serverInternalEx;
             }
         }
 
@@ -119,12 +113,11 @@ namespace CymeTor
             _uid = null;
             _timeout = 20000;//重置为默认的配置
 
-            string sucessResult = JsonConvert.SerializeObject(new BaseResProtocol()
+            return JsonConvert.SerializeObject(new BaseResProtocol()
             {
                 code = StatusCode.SuccessCode,
                 msg = StatusCode.SdkDestroySuccess
             });
-            return sucessResult;
         }
 
         /// <summary>

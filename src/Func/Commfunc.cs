@@ -25,10 +25,8 @@ namespace CymeTor.Func
         {
             get
             {
-                string solnetorRootPath = SolnetorRootPath;
-
                 //获取Lamic文件夹
-                string solnetorDirectory = Path.Combine(solnetorRootPath, "Solnetor");
+                string solnetorDirectory = Path.Combine(SolnetorRootPath, "Solnetor");
                 if (!Directory.Exists(solnetorDirectory))
                 {
                     Directory.CreateDirectory(solnetorDirectory);
@@ -50,10 +48,8 @@ namespace CymeTor.Func
         {
             get
             {
-                string solnetorRootPath = SolnetorRootPath;
-
                 //获取Lamic文件夹
-                string solnetorDirectory = Path.Combine(solnetorRootPath, "Solnetor");
+                string solnetorDirectory = Path.Combine(SolnetorRootPath, "Solnetor");
                 if (!Directory.Exists(solnetorDirectory))
                 {
                     Directory.CreateDirectory(solnetorDirectory);

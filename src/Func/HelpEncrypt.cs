@@ -29,7 +29,7 @@ namespace CymeTor.Func
         {
             try
             {
-                keyAndIv = (string.IsNullOrEmpty(keyAndIv)) ? (GetDefaultKeyAndIv()) : keyAndIv;
+                keyAndIv = string.IsNullOrEmpty(keyAndIv) ? GetDefaultKeyAndIv() : keyAndIv;
                 DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
                 DES.Key = Encoding.ASCII.GetBytes(keyAndIv);
                 DES.IV = Encoding.ASCII.GetBytes(keyAndIv);
@@ -68,7 +68,7 @@ namespace CymeTor.Func
         {
             try
             {
-                keyAndIv = (string.IsNullOrEmpty(keyAndIv)) ? (GetDefaultKeyAndIv()) : keyAndIv;
+                keyAndIv = string.IsNullOrEmpty(keyAndIv) ? GetDefaultKeyAndIv() : keyAndIv;
                 DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
                 DES.Key = Encoding.ASCII.GetBytes(keyAndIv);
                 DES.IV = Encoding.ASCII.GetBytes(keyAndIv);
@@ -76,8 +76,7 @@ namespace CymeTor.Func
                 byte[] inputByteArray = new byte[str.Length / 2];
                 for (int i = 0; i < (str.Length / 2); i++)
                 {
-                    int n = Convert.ToInt32(str.Substring(i * 2, 2), 16);
-                    inputByteArray[i] = (byte)n;
+                    inputByteArray[i] = (byte)Convert.ToInt32(str.Substring(i * 2, 2), 16);
                 }
 
                 using (MemoryStream ms = new MemoryStream())
