@@ -128,14 +128,14 @@ namespace CymeTor
         ///     1. trade.create
         ///     2. trade.query
         ///     3. trade.close
-        ///     2. trade.refund
-        ///     2. member.query
-        ///     3. member.modify
-        ///     3. member.add
-        ///     3. member.getVipByPayCode
-        ///     3. trade.downloadBill
-        ///     3. trade.billend
-        ///     3. helper.getsdkversion
+        ///     4. trade.refund
+        ///     5. member.query
+        ///     6. member.modify
+        ///     7. member.add
+        ///     8. member.getVipByPayCode
+        ///     9. trade.downloadBill
+        ///     10. trade.billend
+        ///     11. helper.getsdkversion
         /// <param name="bizContent">请求参数</param>
         /// <param name="extend">业务拓展参数，json格式，可指定Uid和Timeout，可置空</param>
         /// <returns>一个描述结果的json字符串</returns>
