@@ -164,7 +164,7 @@ namespace CymeTor
                     {
                         ExtendParam extendParam = JsonConvert.DeserializeObject<ExtendParam>(extend);
                         uidForInvokeInner = extendParam.Uid;
-                        timeoutForInvokeInner = extendParam.Timeout == 0 ? _timeout : extendParam.Timeout;
+                        timeoutForInvokeInner = extendParam.Timeout;
                         extendParsed = !string.IsNullOrEmpty(uidForInvokeInner);
                     }
                     catch (Exception)
@@ -190,8 +190,8 @@ namespace CymeTor
                     }
 
                     uidForInvokeInner = _uid;
-                    timeoutForInvokeInner = timeoutForInvokeInner == 0 ? _timeout : timeoutForInvokeInner;
                 }
+                timeoutForInvokeInner = timeoutForInvokeInner == 0 ? _timeout : timeoutForInvokeInner;
                 switch (method)
                 {
                     case StringDefs.MethodTradeCreate:
